@@ -24,14 +24,15 @@ internal sealed class JobStart<T> : IJobStart<T> where T : IJob
     public async Task<JobStatus> RunAsync(T data, CancellationToken cancellationToken)
     {
         var jobName = typeof(T).Name;
-        // Starts as the job name so the catch block below has a key to release even if GetLockKey
-        // throws.
+        // The catch block below releases the key only once TryLock has taken it here.
         var lockKey = jobName;
+        var locked = false;
 
         try
         {
             lockKey = GetLockKey(data, jobName);
             await _locker.TryLock(lockKey);
+            locked = true;
             _logger.LogTrace("Create " + jobName);
         
             // The lock key travels with the message so the consumer releases the same key that was
@@ -50,7 +51,8 @@ internal sealed class JobStart<T> : IJobStart<T> where T : IJob
         {
             // Releases the lock taken above, so a failed publish does not block the job for two
             // hours.
-            await _locker.TryUnlock(lockKey);
+            if (locked)
+                await _locker.TryUnlock(lockKey);
             _logger.LogError(e, "Exception occured on create " + jobName);
             return JobStatus.ThrownException;
         }

@@ -36,6 +36,7 @@ namespace Core.Job
             catch (System.InvalidOperationException e)
             {
                 _logger.LogError(e, "Exception occured on processing " + jobName + ".");
+                await _locker.TryUnlock(message.LockKey);
                 return BusConsumingResult.MoveToErrorQueue;
             }
 

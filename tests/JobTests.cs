@@ -9,12 +9,19 @@ namespace Core.Job.Tests;
 
 public record TestJob(string Key) : IJob, ILockKey
 {
-    public string GetLockKey() => Key;
+    public string GetLockKey() => Key ?? throw new ArgumentNullException(nameof(Key));
 }
 
 public record PlainJob(int Number) : IJob;
 
 public record NeverAddedJob : IJob;
+
+public record UnresolvableJob : IJob;
+
+public sealed class UnresolvableHandler(Uri notRegistered) : IJobHandler<UnresolvableJob>
+{
+    public Task Handle(JobStartEvent<UnresolvableJob> @event, CancellationToken cancellationToken) => Task.CompletedTask;
+}
 
 /// <summary>
 /// What the handlers of one test host see: a gate that holds them, and the events they took.
@@ -56,12 +63,15 @@ public class JobTests : IAsyncLifetime
             ["Jobs:Test:publisher:Exchange"] = "test",
             ["Jobs:Test:consumer:Exchange"] = "test",
             ["Jobs:Plain:publisher:Exchange"] = "plain",
-            ["Jobs:Plain:consumer:Exchange"] = "plain"
+            ["Jobs:Plain:consumer:Exchange"] = "plain",
+            ["Jobs:Unresolvable:publisher:Exchange"] = "unresolvable",
+            ["Jobs:Unresolvable:consumer:Exchange"] = "unresolvable"
         });
         builder.Services.AddSingleton<ILockManager, InMemoryLockManager>().AddSingleton(_probe);
         builder.Services.WithApiJobs(builder.Configuration)
             .AddJob<TestJob, TestHandler>("Jobs:Test")
-            .AddJob<PlainJob, TestHandler>("Jobs:Plain");
+            .AddJob<PlainJob, TestHandler>("Jobs:Plain")
+            .AddJob<UnresolvableJob, UnresolvableHandler>("Jobs:Unresolvable");
         _host = builder.Build();
         await _host.StartAsync();
     }
@@ -141,6 +151,15 @@ public class JobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task FailedLockKeyLeavesTheLockOfAnotherRun()
+    {
+        Assert.Equal(JobStatus.Started, await Run(new TestJob(nameof(TestJob))));
+
+        Assert.Equal(JobStatus.ThrownException, await Run(new TestJob(null!)));
+        Assert.Equal(JobStatus.AlreadyStarted, await Run(new TestJob(nameof(TestJob))));
+    }
+
+    [Fact]
     public async Task ThrowingHandlerStillFreesTheLock()
     {
         _probe.Throw = true;
@@ -149,6 +168,14 @@ public class JobTests : IAsyncLifetime
         await Handled();
 
         Assert.Equal(JobStatus.Started, await RunOnceFree(new TestJob("k")));
+    }
+
+    [Fact]
+    public async Task UnresolvableHandlerStillFreesTheLock()
+    {
+        Assert.Equal(JobStatus.Started, await Run(new UnresolvableJob()));
+
+        Assert.Equal(JobStatus.Started, await RunOnceFree(new UnresolvableJob()));
     }
 
     [Fact]
