@@ -11,18 +11,18 @@ namespace Core.Job
             _lockManager = lockManager;
         }
         
-        public Task TryUnlock(string jobName)
+        public Task TryUnlock(string lockKey)
         {
-            return _lockManager.TryRelease(GetKey(jobName));
+            return _lockManager.TryRelease(GetKey(lockKey));
         }
         
         /// <summary>
         /// Takes the lock for two hours, so a job whose release never happens stays blocked until
         /// it expires. JobStart treats LockNotAcquiredException from here as "already started".
         /// </summary>
-        public Task TryLock(string jobName)
+        public Task TryLock(string lockKey)
         {
-            return _lockManager.TryAcquireNonDisposable(GetKey(jobName), 
+            return _lockManager.TryAcquireNonDisposable(GetKey(lockKey), 
                 lockFor: TimeSpan.FromHours(2));
         }
         
@@ -30,9 +30,9 @@ namespace Core.Job
         /// The prefix keeps job locks in their own key space. For example, "Export" becomes
         /// "core.job.lock.Export".
         /// </summary>
-        private string GetKey(string jobName)
+        private string GetKey(string lockKey)
         {
-            return "core.job.lock." + jobName;
+            return "core.job.lock." + lockKey;
         }
     }
 
