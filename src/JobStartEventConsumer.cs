@@ -33,7 +33,7 @@ namespace Core.Job
             {
                 service = _services.GetRequiredService<TH>();
             }
-            catch (System.InvalidOperationException e)
+            catch (InvalidOperationException e)
             {
                 _logger.LogError(e, "Exception occured on processing " + jobName + ".");
                 await _locker.TryUnlock(message.LockKey);
